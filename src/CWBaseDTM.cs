@@ -226,6 +226,7 @@ namespace CyleNor
 			//create UserInfo using a XmlProvider			
 			_XmlProvider = new BaseXmlProvider(this);
 			_Dictionary = new DdfDictionary(_Tracer);
+			_Dictionary.LoadDictionary(_DtmDataPath);
 
 			_ProgressManager = new ProgressManager();
 		}
@@ -2049,7 +2050,7 @@ namespace CyleNor
 					if(ActiveX.NumberOfOpenControls() > 0)
 					{
 						this._JobManager.RunJob(new ZenbeFen.JobManager.FDTJob.clsFDTJobCloseAllActiveX(_FdtJobExecuter), ZenbeFen.JobManager.clsInvokeManager.enumSyncWaitMethod.SyncWaitMethod_WaitDone4eachCall);
-						bIsWaitForNextCall = true;
+						bIsWaitForNextCall = (ActiveX.NumberOfOpenControls() > 0);
 					}
 				
 					if(!bIsWaitForNextCall && _bIgnoreSaveRequest == false && _Parameter !=null && _Parameter.StorageState == STORAGE_STATE.STORAGE_STATE_NONE && _Parameter.DataSetState != DATASET_STATE.STATE_DATASET_NONE)
@@ -2408,7 +2409,7 @@ namespace CyleNor
 
 		protected virtual bool ReleaseComponents()
 		{
-			bool bRetVal = false;
+			bool bRetVal = true;
 			Tracer.Trace(TRACE_MODULE.CW_COMPONENT, TRACE_LEVEL.TL_NORMAL, "*** Releasing components ... [passed time :" + TickTimerElapsedTime(_ReleaseTickCounterStart, Configuration.ReleaseTimeOut) + "]***");
 
 			if (_LicenseStatus != null)

@@ -5,16 +5,10 @@ using Jigfdt.Fdt12x;
 #endif
 using System.Resources;
 using System.Collections;
-using CWJobManager;
 using ZenbeFen.Tracer;
 using ZenbeFen.BaseDefinitions;
 using System.Windows.Forms;
 using System.Security.Cryptography;
-using DTMLicensing;
-using CWXMLRequest;
-using CWFileManager;
-using DTMLocalization;
-using CWBaseInterfaces;
 #if FDTVersion_12x
 using CWCommunicationPI;
 #endif

@@ -4,15 +4,11 @@ using Jigfdt.Fdt100;
 #if FDTVersion_12x
 using Jigfdt.Fdt12x;
 #endif
-using CWJobManager;
 using ZenbeFen.Tracer;
 using ZenbeFen.BaseDefinitions;
-using CWXMLRequest;
-using CWBaseInterfaces;
 #if FDTVersion_12x
 using CWCommunicationPI;
 #endif
-using DataFlowManagerInterface;
 
 namespace CyleNor
 {

@@ -8,8 +8,6 @@ using ZenbeFen.Tracer;
 #if FDTVersion_12x
 using CWCommunicationPI;
 #endif
-using CWBaseInterfaces;
-using DataFlowManagerInterface;
 
 namespace CyleNor
 {

@@ -270,6 +270,7 @@ namespace ZenbeFen.BaseDefinitions
                 {
                     entry = new FunctionInfo.FunctionEntry( false, strDefaultLangString, strDefaultLabel, strFdtName, strHelpLanguageString, strHelp, iFunctionId, enStatus, enFeature, strInnerProgId, strInitString, enDataset, strIconPath);
                 }
+                entry.OnLanguageIdChange(_DTMModule.GetCurrentLangIdString());
                 _ArrayFunctions.Add(entry);
 
                 // FunctionEntry sets DISABLED when the ProgID is not registered. A negative id,
@@ -673,7 +674,7 @@ namespace ZenbeFen.BaseDefinitions
                 _strIconPath = strIconPath;				
                 // This looks the ProgID up in the registry. A null or empty ProgID, as used for
                 // separators, is expected to yield null here, which makes the entry hidden.
-                if (System.Type.GetTypeFromProgID(strProgId) != null) //this check could be very time consuming
+                if (IsProgIdRegistered(strProgId)) //this check could be very time consuming
                 {
                     _iStatus = iStatus;
                 }
@@ -681,6 +682,43 @@ namespace ZenbeFen.BaseDefinitions
                 {
                     _iStatus = STATUS.FUNCTION_DISABLED;
                 }
+            }
+
+            /// <summary>
+            /// Where the runtime has no COM registry, a ProgID counts as registered when a loaded
+            /// type carries it in its ProgId attribute.
+            /// </summary>
+            private static bool IsProgIdRegistered(string strProgId)
+            {
+                if (string.IsNullOrEmpty(strProgId))
+                {
+                    return false;
+                }
+                try
+                {
+                    return System.Type.GetTypeFromProgID(strProgId) != null;
+                }
+                catch (NotImplementedException)
+                {
+                }
+                foreach (System.Reflection.Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+                {
+                    try
+                    {
+                        foreach (Type type in assembly.GetTypes())
+                        {
+                            System.Runtime.InteropServices.ProgIdAttribute progId = (System.Runtime.InteropServices.ProgIdAttribute)Attribute.GetCustomAttribute(type, typeof(System.Runtime.InteropServices.ProgIdAttribute));
+                            if (progId != null && progId.Value == strProgId)
+                            {
+                                return true;
+                            }
+                        }
+                    }
+                    catch (System.Reflection.ReflectionTypeLoadException)
+                    {
+                    }
+                }
+                return false;
             }
 
             public bool IsStandardFunction
