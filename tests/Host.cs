@@ -14,7 +14,11 @@ namespace CyleNor.Tests
 
 		public static SampleDeviceDtm NewDtm(FdtFrame frame)
 		{
-			SampleDeviceDtm dtm = new SampleDeviceDtm();
+			return NewDtm(frame, new SampleDeviceDtm());
+		}
+
+		public static SampleDeviceDtm NewDtm(FdtFrame frame, SampleDeviceDtm dtm)
+		{
 			frame.AddDtm("Device1", dtm, null);
 			((UCOMIPersistStreamInit)dtm).InitNew();
 			dtm.Environment("Device1", frame);
@@ -24,7 +28,12 @@ namespace CyleNor.Tests
 
 		public static SampleDeviceDtm ParametrisedDtm(FdtFrame frame)
 		{
-			SampleDeviceDtm dtm = NewDtm(frame);
+			return ParametrisedDtm(frame, new SampleDeviceDtm());
+		}
+
+		public static SampleDeviceDtm ParametrisedDtm(FdtFrame frame, SampleDeviceDtm dtm)
+		{
+			NewDtm(frame, dtm);
 			dtm.Config(UserInfo("planningEngineer"));
 			return dtm;
 		}
