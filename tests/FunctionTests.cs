@@ -98,7 +98,7 @@ namespace CyleNor.Tests
 		public void InvokeFunctionRequestRunsTheHandlerWithTheFunctionId()
 		{
 			FdtFrame frame = new FdtFrame();
-			RecordingDtm dtm = (RecordingDtm)Host.ParametrisedDtm(frame, new RecordingDtm());
+			RecordingDtm dtm = Host.ParametrisedDtm(frame, new RecordingDtm());
 			dtm.GetFunctions(OperationState);
 			Assert.True(dtm.InvokeFunctionRequest("call-1", Call(SampleGuiComponent.DiagnosisId)));
 			Assert.Equal(SampleGuiComponent.DiagnosisId, dtm.InvokedFunction);

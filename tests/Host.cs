@@ -1,10 +1,12 @@
+using System;
+using CyleNor;
 using Example;
 using FdtHost;
 using Jigfdt.COMInterop;
 
 namespace CyleNor.Tests
 {
-	/// <summary>Brings the sample DTM into a state the way a frame does.</summary>
+	/// <summary>Brings a DTM into a state the way a frame does.</summary>
 	internal static class Host
 	{
 		public static string UserInfo(string level)
@@ -17,7 +19,7 @@ namespace CyleNor.Tests
 			return NewDtm(frame, new SampleDeviceDtm());
 		}
 
-		public static SampleDeviceDtm NewDtm(FdtFrame frame, SampleDeviceDtm dtm)
+		public static T NewDtm<T>(FdtFrame frame, T dtm) where T : CWBaseDTM
 		{
 			frame.AddDtm("Device1", dtm, null);
 			((UCOMIPersistStreamInit)dtm).InitNew();
@@ -31,11 +33,30 @@ namespace CyleNor.Tests
 			return ParametrisedDtm(frame, new SampleDeviceDtm());
 		}
 
-		public static SampleDeviceDtm ParametrisedDtm(FdtFrame frame, SampleDeviceDtm dtm)
+		public static T ParametrisedDtm<T>(FdtFrame frame, T dtm) where T : CWBaseDTM
 		{
 			NewDtm(frame, dtm);
 			dtm.Config(UserInfo("planningEngineer"));
 			return dtm;
+		}
+	}
+
+	/// <summary>A communication DTM of the tests, with the communication module it is given.</summary>
+	internal class TestCommDtm : CWCommDTM
+	{
+		public TestCommDtm(CWBaseComm commModule)
+		{
+			InitializeComponents(commModule, new SampleBusinessObject());
+		}
+
+		protected override void HandleIDtmInformation_GetInformation(ref InformationInfo DtmInfo)
+		{
+			DtmInfo.Initialize("Test communication DTM", "Tests", ZenbeFen.BaseDefinitions.DTMACCESS.DTMACC_READ, "1.0", DateTime.Today);
+		}
+
+		protected override bool CalculateParameters(ref ParameterInfo ParameterInfo)
+		{
+			return true;
 		}
 	}
 }
