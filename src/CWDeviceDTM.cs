@@ -139,7 +139,12 @@ namespace CyleNor
                         (FDT_STATE.IdtmPIdle == StateNow) ||
                         (FDT_STATE.IdtmPStandardEdit == StateNow))
                     {
-                        if (LockDataset() && Events.OnUploadStarted(invokeId, trigger))
+                        bool bLocked = LockDataset();
+                        if (bLocked && !Events.OnUploadStarted(invokeId, trigger))
+                        {
+                            UnlockDataset();
+                        }
+                        else if (bLocked)
                         {
                             result = CommModule.UploadRequest(invokeId, parameterPath);
                             if (!result)
@@ -204,7 +209,12 @@ namespace CyleNor
                         (FDT_STATE.IdtmPIdle == StateNow) ||
                         (FDT_STATE.IdtmPStandardEdit == StateNow))
                     {
-                        if (LockDataset() && Events.OnDownloadStarted(invokeId, trigger))
+                        bool bLocked = LockDataset();
+                        if (bLocked && !Events.OnDownloadStarted(invokeId, trigger))
+                        {
+                            UnlockDataset();
+                        }
+                        else if (bLocked)
                         {
                             result = CommModule.DownloadRequest(invokeId, parameterPath);
                             if (!result)

@@ -105,9 +105,13 @@ namespace CyleNor
                     (FDT_STATE.IdtmPLockPending == StateNow) ||
                     (FDT_STATE.IdtmPIdle == StateNow))
                  {
-                    if (LockDataset())
+                    bool bLocked = LockDataset();
+                    if (bLocked && !Events.OnUploadStarted(invokeId, null))
                     {
-                        Events.OnUploadStarted(invokeId, null);
+                        UnlockDataset();
+                    }
+                    else if (bLocked)
+                    {
                         result = this.CommModule.UploadRequest(invokeId, parameterPath);
                         if (!result)
                         {
@@ -142,9 +146,13 @@ namespace CyleNor
                     (FDT_STATE.IdtmPLockPending == StateNow) ||
                     (FDT_STATE.IdtmPIdle == StateNow))
                 {
-                    if (LockDataset())
+                    bool bLocked = LockDataset();
+                    if (bLocked && !Events.OnDownloadStarted(invokeId, null))
                     {
-                        Events.OnDownloadStarted(invokeId, null);
+                        UnlockDataset();
+                    }
+                    else if (bLocked)
+                    {
                         result = this.CommModule.DownloadRequest(invokeId, parameterPath);
                         if (!result)
                         {

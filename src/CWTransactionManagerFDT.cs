@@ -11,7 +11,8 @@ namespace CyleNor
 	/// Runs a communication module's transaction blocks one after the other through the parent
 	/// communication: each transaction is sent with TransactionRequest, its response goes to the
 	/// block's callback, then the next one is sent. An up- or download is a block whose id is the
-	/// transfer's invoke id; its end is reported to the frame through PacEvents.
+	/// transfer's invoke id, whose transactions the comm module gives when it starts; its end is
+	/// reported to the frame through PacEvents.
 	/// </summary>
 	public class CWTransactionManagerFDT : ITransactionManager
 	{
@@ -69,6 +70,10 @@ namespace CyleNor
 				{
 					_CurrentBlock = (TransactionBlock)_Blocks[0];
 					_Blocks.RemoveAt(0);
+					if (_CurrentBlock.Queue == null)
+					{
+						_CurrentBlock = TransferBlock(_CurrentBlock);
+					}
 					_iBlockSize = _CurrentBlock.Queue.Count;
 					_iBlockDone = 0;
 					if (SendNextTransaction())
@@ -169,7 +174,6 @@ namespace CyleNor
 			}
 			if (cancelled != null)
 			{
-				cancelled.Callback.OnTransactionBlockStateChange(cancelled, TBLOCK_STATE.TBS_CANCELLED);
 				if (bUpload)
 				{
 					_DTMModule.Events.OnUploadCancelled(invokeId);
@@ -191,17 +195,8 @@ namespace CyleNor
 			{
 				return false;
 			}
-			TransactionQueue queue = new TransactionQueue();
-			ITransactionCallback callback = provider as ITransactionCallback;
-			if (bUpload)
-			{
-				provider.GetUploadTransactions(invokeId, ref queue, ref callback);
-			}
-			else
-			{
-				provider.GetDownloadTransactions(invokeId, ref queue, ref callback);
-			}
-			TransactionBlock block = new TransactionBlock(queue, callback, TRANSACTION_TYPE.TT_ACYCLIC, TRANSACTION_PRIORITY.TP_TRANSPARENT, TBLOCK_ATTRIBUTES.TBA_NONE, invokeId, bUpload ? "Upload" : "Download");
+			// the transactions are asked for when the transfer starts, once connected
+			TransactionBlock block = new TransactionBlock(null, null, TRANSACTION_TYPE.TT_ACYCLIC, TRANSACTION_PRIORITY.TP_TRANSPARENT, TBLOCK_ATTRIBUTES.TBA_NONE, invokeId, bUpload ? "Upload" : "Download");
 			lock (this)
 			{
 				_Transfers[invokeId] = bUpload;
@@ -225,6 +220,23 @@ namespace CyleNor
 				TriggerNextJob();
 			}
 			return true;
+		}
+
+		/// <summary>The block of a queued transfer, with the comm module's transactions for it.</summary>
+		private TransactionBlock TransferBlock(TransactionBlock transfer)
+		{
+			ITMUpDownload provider = (ITMUpDownload)_DTMModule.CommModule;
+			TransactionQueue queue = new TransactionQueue();
+			ITransactionCallback callback = provider as ITransactionCallback;
+			if ((bool)_Transfers[transfer.Id])
+			{
+				provider.GetUploadTransactions(transfer.Id, ref queue, ref callback);
+			}
+			else
+			{
+				provider.GetDownloadTransactions(transfer.Id, ref queue, ref callback);
+			}
+			return new TransactionBlock(queue, callback, TRANSACTION_TYPE.TT_ACYCLIC, TRANSACTION_PRIORITY.TP_TRANSPARENT, TBLOCK_ATTRIBUTES.TBA_NONE, transfer.Id, transfer.Label);
 		}
 
 		/// <summary>Sends the running block's next transaction; ends the block when none is left or sending fails.</summary>
@@ -294,7 +306,10 @@ namespace CyleNor
 			bool bSuccess = (endState == TBLOCK_STATE.TBS_FINISHED);
 			try
 			{
-				block.Callback.OnTransactionBlockStateChange(block, endState);
+				if (block.Callback != null)
+				{
+					block.Callback.OnTransactionBlockStateChange(block, endState);
+				}
 			}
 			catch (Exception ex)
 			{
