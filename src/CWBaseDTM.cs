@@ -2276,6 +2276,13 @@ namespace CyleNor
 					{
 						CommModule.XMLConverter.OnDisconnect();
 					}
+					if (DTMHasChannels())
+					{
+						foreach (CWChannel channel in ((CWCommDTM)this).ChannelCollection)
+						{
+							channel.ConnectionResult(false);
+						}
+					}
 					if (ReleaseCommSignaled)
 					{
 						OnPreparedToReleaseCommunication();
