@@ -175,7 +175,8 @@ namespace FdtHost
             {
                 XmlDocument message = new XmlDocument();
                 message.LoadXml(dialogData);
-                button = ((XmlElement)message.DocumentElement.FirstChild).GetAttribute("messageDefault");
+                XmlElement userMessage = message.GetElementsByTagName("FDTUserMessage")[0] as XmlElement;
+                button = userMessage == null ? "" : userMessage.GetAttribute("messageDefault");
             }
             return "<?xml version=\"1.0\"?><FDT xmlns=\"x-schema:FDTUserMessageSchema.xml\"><FDTUserMessage resultStatus=\"ok\" resultMessage=\"" + button + "\"/></FDT>";
         }

@@ -19,11 +19,11 @@ namespace CyleNor.Tests
 			return NewDtm(frame, new SampleDeviceDtm());
 		}
 
-		public static T NewDtm<T>(FdtFrame frame, T dtm) where T : CWBaseDTM
+		public static T NewDtm<T>(FdtFrame frame, T dtm, string systemTag = "Device1", string parentTag = null) where T : CWBaseDTM
 		{
-			frame.AddDtm("Device1", dtm, null);
+			frame.AddDtm(systemTag, dtm, parentTag);
 			((UCOMIPersistStreamInit)dtm).InitNew();
-			dtm.Environment("Device1", frame);
+			dtm.Environment(systemTag, frame);
 			dtm.InitNew(SampleDeviceDtm.DeviceType);
 			return dtm;
 		}
@@ -33,9 +33,9 @@ namespace CyleNor.Tests
 			return ParametrisedDtm(frame, new SampleDeviceDtm());
 		}
 
-		public static T ParametrisedDtm<T>(FdtFrame frame, T dtm) where T : CWBaseDTM
+		public static T ParametrisedDtm<T>(FdtFrame frame, T dtm, string systemTag = "Device1", string parentTag = null) where T : CWBaseDTM
 		{
-			NewDtm(frame, dtm);
+			NewDtm(frame, dtm, systemTag, parentTag);
 			dtm.Config(UserInfo("planningEngineer"));
 			return dtm;
 		}
