@@ -118,10 +118,14 @@ namespace CyleNor.Tests
 			on.Trace(ZenbeFen.Tracer.TRACE_MODULE.CW_DTM, ZenbeFen.Tracer.TRACE_LEVEL.TL_NORMAL, "shown");
 			on.Trace(ZenbeFen.Tracer.TRACE_MODULE.CW_DTM, ZenbeFen.Tracer.TRACE_LEVEL.TL_VERBOSE, "too deep");
 			new JobManagerLogger(on).Log(null, LoggerLevel.Warn, "job {0}", "warning");
+			CWBaseDefinitions.CallContext call = CWBaseDefinitions.LogHelper.OutCallPre(on, ZenbeFen.Tracer.TRACE_MODULE.TM_GLOBAL, ZenbeFen.Tracer.TRACE_LEVEL.TL_NORMAL, null, typeof(Jigfdt.Fdt100.IFdtDialog), "UserDialog", "Device1", "<FDT/>");
+			CWBaseDefinitions.LogHelper.OutCallPost(on, ZenbeFen.Tracer.TRACE_MODULE.TM_GLOBAL, ZenbeFen.Tracer.TRACE_LEVEL.TL_NORMAL, call, "<answer/>");
 			string log = File.ReadAllText(Path.Combine(folder, "on.log"));
 			Assert.Contains("shown", log);
 			Assert.DoesNotContain("too deep", log);
 			Assert.Contains("ERR On TRC_JOBMANAGER: job warning", log);
+			Assert.Contains("-> IFdtDialog.UserDialog(Device1, <FDT/>)", log);
+			Assert.Contains("<- IFdtDialog.UserDialog(Device1, <FDT/>) returns <answer/>", log);
 		}
 
 		[Fact]
