@@ -22,11 +22,6 @@ namespace CyleNor
 		private int _iLockedByOther = 0;
 		private bool _bDatasetChanged = false;
 
-		public CWBaseDTM DTMModule
-		{
-			get { return _DTMModule; }
-		}
-
 		/// <summary>True when the GUI modules do not fit this business object; the DTM then offers no functions.</summary>
 		public virtual bool GuiVersionMismatch
 		{
@@ -44,11 +39,6 @@ namespace CyleNor
 		{
 			get { return _bDatasetChanged; }
 			set { _bDatasetChanged = value; }
-		}
-
-		public bool IsReadOnly
-		{
-			get { lock (this) return _iLockedByOther > 0; }
 		}
 
 		public USERLEVEL UserLevel
