@@ -66,14 +66,15 @@ namespace CyleNor.Tests
 			dtm.SetCommunication(parent);
 			dtm.CommModule.ConnectRequest();
 			Assert.True(frame.WaitFor("OnOnlineStateChanged(Device1,True)", 5000));
+			Assert.True(System.Threading.SpinWait.SpinUntil(() => a.Heard.Count > 0, 5000));
 			parent.Abort();
 			Assert.Equal(new[] { "Connected True", "Abort" }, a.Heard.ToArray());
 			frame.ClearEvents();
 			dtm.CommModule.ConnectRequest();
 			Assert.True(frame.WaitFor("OnOnlineStateChanged(Device1,True)", 5000));
 			dtm.CommModule.DisconnectRequest();
-			Assert.True(frame.WaitFor("OnOnlineStateChanged(Device1,False)", 5000));
-			Assert.Equal("Connected False", a.Heard[a.Heard.Count - 1]);
+			Assert.True(System.Threading.SpinWait.SpinUntil(() => a.Heard.Contains("Connected False"), 5000));
+			Assert.Equal(new[] { "Connected True", "Abort", "Connected True", "Connected False" }, a.Heard.ToArray());
 		}
 
 		[Fact]
