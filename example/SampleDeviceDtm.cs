@@ -149,7 +149,7 @@ namespace Example
 			standard.AddStandardFunction(APPLIDS.Appl_OnlineParameterize, "Parameterize", "Online parameterization", ParameterizeId, STATUS.FUNCTION_ENABLED, GuiProgId, "", DATASET.DATASET_ACTIVE);
 			FuncInfo.AddUserFunction("en|Settings|de|Einstellungen", "Settings", "", SettingsId, STATUS.FUNCTION_ENABLED | STATUS.FUNCTION_OFFLINE, FEATURE.FEATURE_SHOW_NON_MODAL | FEATURE.FEATURE_PRINTABLE_CONFIGUREABLE, GuiProgId, "", DATASET.DATASET_ACTIVE);
 			FuncInfo.AddSeparator();
-			FunctionInfo diagnosis = FuncInfo.CreateFunctionGroup("en|Diagnosis|de|Diagnose", "", "Diagnosis", STATUS.FUNCTION_ENABLED | STATUS.FUNCTION_OFFLINE);
+			FunctionInfo diagnosis = FuncInfo.CreateFunctionGroup("Diagnosis", "", "Diagnosis", STATUS.FUNCTION_ENABLED | STATUS.FUNCTION_OFFLINE);
 			diagnosis.AddUserFunction("en|Device state|de|Gerätezustand", "DeviceState", "", DiagnosisId, STATUS.FUNCTION_ENABLED, FEATURE.FEATURE_SHOW_MODAL, GuiProgId, "", DATASET.DATASET_ACTIVE);
 		}
 

@@ -12,8 +12,8 @@ namespace CyleNor
 	}
 
 	/// <summary>
-	/// The licence status line a DTM's GUIs show: ConfigureLicenseStatus sets its text and
-	/// whether it shows, SetLicenseStatus puts that on display.
+	/// The licence status line a DTM's GUIs show: ConfigureLicenseStatus sets whether it shows
+	/// and its text, which puts it on display at once; SetLicenseStatus shows it again.
 	/// </summary>
 	public class CLicenseStatus
 	{
@@ -34,7 +34,7 @@ namespace CyleNor
 
 		public string Text
 		{
-			set { _strText = value ?? string.Empty; }
+			set { _strText = value ?? string.Empty; SetLicenseStatus(); }
 		}
 
 		/// <summary>The status line on display; empty when no status is shown.</summary>

@@ -37,14 +37,22 @@ namespace CyleNor
 			set { _FdtCommunication = value; }
 		}
 
-		/// <summary>Queues a block; null (no transactions) is ignored.</summary>
+		/// <summary>
+		/// Queues a block; null (no transactions) is ignored. A block asked for while none runs
+		/// (the validation after a connect) goes before the transfers that wait for the connect.
+		/// </summary>
 		public void TransactionRequest(TransactionBlock TBlock)
 		{
 			if (TBlock != null)
 			{
 				lock (this)
 				{
-					_Blocks.Add(TBlock);
+					int index = _Blocks.Count;
+					while (_CurrentBlock == null && index > 0 && ((TransactionBlock)_Blocks[index - 1]).Queue == null)
+					{
+						index--;
+					}
+					_Blocks.Insert(index, TBlock);
 				}
 			}
 		}
@@ -151,8 +159,8 @@ namespace CyleNor
 		}
 
 		/// <summary>
-		/// Cancels a transfer that waits in the queue: it is reported cancelled and its dataset
-		/// lock released. A running transfer goes on.
+		/// Cancels a transfer that waits in the queue: it is reported cancelled, its dataset lock
+		/// released and its progress task ended. A running transfer goes on.
 		/// </summary>
 		public bool HandleIDtmOnlineParameter_CancelAction(string invokeId)
 		{
@@ -183,6 +191,7 @@ namespace CyleNor
 					_DTMModule.Events.OnDownloadCancelled(invokeId);
 				}
 				_DTMModule.UnlockDataset();
+				_DTMModule.ProgressManager.OnProgress(cancelled.Label, 100, false);
 			}
 			return cancelled != null;
 		}
@@ -300,7 +309,7 @@ namespace CyleNor
 			return taken;
 		}
 
-		/// <summary>Tells the block's callback, and the frame when the block is a transfer.</summary>
+		/// <summary>Tells the block's callback, and the frame when the block is a transfer; ends the block's progress task.</summary>
 		private void EndBlock(TransactionBlock block, TBLOCK_STATE endState)
 		{
 			bool bSuccess = (endState == TBLOCK_STATE.TBS_FINISHED);
@@ -332,10 +341,8 @@ namespace CyleNor
 					_DTMModule.Events.OnDownloadFinished(block.Id, bSuccess);
 				}
 			}
-			if (bSuccess)
-			{
-				_DTMModule.ProgressManager.OnProgress(block.Label, 100, false);
-			}
+			// the block's progress task ends however the block ends
+			_DTMModule.ProgressManager.OnProgress(block.Label, 100, false);
 		}
 	}
 }

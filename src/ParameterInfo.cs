@@ -65,12 +65,13 @@ namespace CyleNor
 			return _SupportedLanguages.Contains(languageId);
 		}
 
-		/// <summary>Takes the tag of a parameter document that names one.</summary>
+		/// <summary>Takes the tag of a parameter document that names one; a new tag marks the dataset modified and not saved.</summary>
 		public void SetParameterInfo(XmlParameters xmlParameters)
 		{
-			if (xmlParameters != null && xmlParameters.Tag != null)
+			if (xmlParameters != null && xmlParameters.Tag != null && xmlParameters.Tag != Tag)
 			{
 				Tag = xmlParameters.Tag;
+				SetTransientValidModified();
 			}
 		}
 

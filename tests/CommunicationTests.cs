@@ -77,6 +77,7 @@ namespace CyleNor.Tests
 			Assert.True(frame.WaitFor("OnUploadFinished(up-1,False)", 5000));
 			Assert.Contains("OnErrorMessage(Device1,The connect request was refused by the parent communication.)", frame.Events);
 			Assert.Equal(FDT_STATE.COMMUNICATION_SET, refused.CurrentState);
+			Assert.EndsWith(",False)", System.Array.FindLast(frame.Events, e => e.StartsWith("OnProgress")));
 
 			FdtFrame frame2 = new FdtFrame();
 			SampleDeviceDtm failed = WithCommunication(frame2, new ParentCommunication(Device()));

@@ -32,6 +32,7 @@ namespace CyleNor.Tests
 			Assert.Equal("1", functions.SelectSingleNode("//x:Function[@functionId='2']/x:Status/@enabled").Value);
 			Assert.Equal("0", functions.SelectSingleNode("//x:StandardFunction[@functionId='1']/x:Status/@enabled").Value);
 			Assert.Equal("Diagnosis", functions.SelectSingleNode("//x:Functions[x:Function/@functionId='3']/@fdt:name").Value);
+			Assert.Equal("Diagnosis", functions.SelectSingleNode("//x:Functions[x:Function/@functionId='3']/@label").Value);
 			Assert.Equal(3, functions.SelectNodes("//*[@functionId]").Count);
 		}
 

@@ -2,6 +2,7 @@ using System.Threading;
 using CyleNor;
 using Example;
 using FdtHost;
+using Jigfdt.Fdt100;
 using Xunit;
 using ZenbeFen.BaseDefinitions;
 
@@ -29,15 +30,34 @@ namespace CyleNor.Tests
 		{
 			FdtFrame frame = new FdtFrame();
 			FieldDevice device = CommunicationTests.Device();
-			SampleDeviceDtm dtm = CommunicationTests.WithCommunication(frame, new ParentCommunication(device));
+			RecordingParent parent = new RecordingParent(new ParentCommunication(device));
+			SampleDeviceDtm dtm = Host.ParametrisedDtm(frame);
+			dtm.CommModule.BusAddress = "5";
+			Assert.True(dtm.SetCommunication(parent));
 			dtm.BOModule.SetValue("Range", "123");
 			Assert.True(dtm.DownloadRequest("down-1", ""));
-			frame.WaitFor("OnDownloadFinished(down-1", 5000); System.IO.File.WriteAllLines("/tmp/ev.txt", frame.Events);
 			Assert.True(frame.WaitFor("OnDownloadFinished(down-1,True)", 5000));
 			Assert.True(frame.WaitFor("UnlockDataSet(Device1)", 5000));
 			Assert.Contains("OnOnlineStateChanged(Device1,True)", frame.Events);
 			Assert.Equal("123", device.Memory["Range"]);
 			Assert.Equal("bar", device.Memory["Unit"]);
+			Assert.Equal(new[] { "read=\"Serial\"", "write=\"Range\"", "write=\"Unit\"" }, parent.Requests.ToArray());
+		}
+
+		/// <summary>Passes the requests on to the parent and keeps what each transaction asked for.</summary>
+		private class RecordingParent : IFdtCommunication
+		{
+			public readonly System.Collections.Generic.List<string> Requests = new System.Collections.Generic.List<string>();
+			private readonly ParentCommunication _Parent;
+
+			public RecordingParent(ParentCommunication parent) { _Parent = parent; }
+			public bool ConnectRequest(object sink, string invokeId, string protocolId, string request) { return _Parent.ConnectRequest(sink, invokeId, protocolId, request); }
+			public bool DisconnectRequest(string invokeId, string request) { return _Parent.DisconnectRequest(invokeId, request); }
+			public bool TransactionRequest(string invokeId, string request)
+			{
+				lock (Requests) Requests.Add(System.Text.RegularExpressions.Regex.Match(request, "(read|write)=\"\\w+\"").Value);
+				return _Parent.TransactionRequest(invokeId, request);
+			}
 		}
 
 		[Fact]
@@ -69,9 +89,11 @@ namespace CyleNor.Tests
 			Assert.True(trigger.Cancelled.WaitOne(5000));
 			Assert.True(frame.WaitFor("UnlockDataSet(Device1)", 5000));
 			Assert.False(dtm.CancelAction("up-1"));
+			Assert.True(SpinWait.SpinUntil(() => ((SampleComm)dtm.CommModule).ValidatedSerial != null, 5000));
 			Thread.Sleep(200);
 			Assert.DoesNotContain("OnUploadFinished(up-1,True)", frame.Events);
 			Assert.Null(trigger.Finished);
+			Assert.Equal("OnProgress(Device1,0,False)", System.Array.FindLast(frame.Events, e => e.StartsWith("OnProgress")));
 		}
 
 		[Fact]

@@ -46,6 +46,11 @@ namespace CyleNor.Tests
 			frame.ClearEvents();
 			Assert.True(dtm.SetParameters("", Parameters("PT-2", "250")));
 			Assert.Equal(new[] { "LockDataSet(Device1)", "UnlockDataSet(Device1)" }, frame.Events);
+
+			frame.ClearEvents();
+			Assert.True(dtm.SetParameters("", Parameters("PT-3", "250")));
+			Assert.True(frame.WaitFor("UnlockDataSet(Device1)", 5000));
+			Assert.Contains("SaveRequest(Device1)", frame.Events);
 		}
 
 		[Fact]

@@ -96,9 +96,10 @@ namespace CyleNor.Tests
 			Assert.Equal(enumLicenseStatus.LICENSE_STATUS_TEST, Licensed(new HandedLicense { TestLicense = true }).GetLicenseStatus());
 			Assert.Equal(enumLicenseStatus.LICENSE_STATUS_ONLINE, Licensed(new HandedLicense { OnlineLicense = true }).GetLicenseStatus());
 
-			SampleDeviceDtm evaluation = Licensed(new HandedLicense { EvaluationPeriod = 5 });
-			evaluation.Resource.SetResourceManager(new StatusLabels());
-			evaluation.SetLanguage(1033);
+			SampleDeviceDtm evaluation = new SampleDeviceDtm();
+			evaluation.License = new HandedLicense { EvaluationPeriod = 5 };
+			Host.NewDtm(new FdtFrame(), evaluation).Resource.SetResourceManager(new StatusLabels());
+			evaluation.Config(Host.UserInfo("planningEngineer"));
 			Assert.Equal(enumLicenseStatus.LICENSE_STATUS_EVALUATION, evaluation.GetLicenseStatus());
 			Assert.Equal("5 days left", evaluation.LicenseStatus.DisplayedText);
 			Assert.Equal(USERLEVEL.USERLEVEL_PLANNINGENGINEER, evaluation.UserInfo.UserLevel);
