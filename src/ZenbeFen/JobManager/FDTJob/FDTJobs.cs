@@ -2,6 +2,52 @@ using ZenbeFen.Communication;
 
 namespace ZenbeFen.JobManager.FDTJob
 {
+	/// <summary>A job that carries a parent's response to a request.</summary>
+	public abstract class clsFDTJobResponse : clsAsyncJob
+	{
+		private string _InvokeId;
+		private string _Response;
+
+		protected clsFDTJobResponse(delAsyncJobExecute executer, string invokeId, string response) : base(executer)
+		{
+			_InvokeId = invokeId;
+			_Response = response;
+		}
+
+		public string InvokeId
+		{
+			get { return _InvokeId; }
+		}
+
+		public string Response
+		{
+			get { return _Response; }
+		}
+	}
+
+	/// <summary>A job that carries the result of an invoked action.</summary>
+	public abstract class clsFDTJobResult : clsAsyncJob
+	{
+		private string _InvokeId;
+		private bool _Result;
+
+		protected clsFDTJobResult(delAsyncJobExecute executer, string invokeId, bool result) : base(executer)
+		{
+			_InvokeId = invokeId;
+			_Result = result;
+		}
+
+		public string InvokeId
+		{
+			get { return _InvokeId; }
+		}
+
+		public bool Result
+		{
+			get { return _Result; }
+		}
+	}
+
 	public class clsFDTJobConnectRequest : clsAsyncJob
 	{
 		private BaseCommConnectInfo _ConnectInfo;
@@ -32,47 +78,17 @@ namespace ZenbeFen.JobManager.FDTJob
 		}
 	}
 
-	public class clsFDTJobOnConnectResponse : clsAsyncJob
+	public class clsFDTJobOnConnectResponse : clsFDTJobResponse
 	{
-		private string _InvokeId;
-		private string _Response;
-
-		public clsFDTJobOnConnectResponse(delAsyncJobExecute executer, string invokeId, string response) : base(executer)
+		public clsFDTJobOnConnectResponse(delAsyncJobExecute executer, string invokeId, string response) : base(executer, invokeId, response)
 		{
-			_InvokeId = invokeId;
-			_Response = response;
-		}
-
-		public string InvokeId
-		{
-			get { return _InvokeId; }
-		}
-
-		public string Response
-		{
-			get { return _Response; }
 		}
 	}
 
-	public class clsFDTJobOnDisconnectResponse : clsAsyncJob
+	public class clsFDTJobOnDisconnectResponse : clsFDTJobResponse
 	{
-		private string _InvokeId;
-		private string _Response;
-
-		public clsFDTJobOnDisconnectResponse(delAsyncJobExecute executer, string invokeId, string response) : base(executer)
+		public clsFDTJobOnDisconnectResponse(delAsyncJobExecute executer, string invokeId, string response) : base(executer, invokeId, response)
 		{
-			_InvokeId = invokeId;
-			_Response = response;
-		}
-
-		public string InvokeId
-		{
-			get { return _InvokeId; }
-		}
-
-		public string Response
-		{
-			get { return _Response; }
 		}
 	}
 
@@ -160,69 +176,24 @@ namespace ZenbeFen.JobManager.FDTJob
 		}
 	}
 
-	public class clsFDTJobOnDownloadFinished : clsAsyncJob
+	public class clsFDTJobOnDownloadFinished : clsFDTJobResult
 	{
-		private string _InvokeId;
-		private bool _Result;
-
-		public clsFDTJobOnDownloadFinished(delAsyncJobExecute executer, string invokeId, bool result) : base(executer)
+		public clsFDTJobOnDownloadFinished(delAsyncJobExecute executer, string invokeId, bool result) : base(executer, invokeId, result)
 		{
-			_InvokeId = invokeId;
-			_Result = result;
-		}
-
-		public string InvokeId
-		{
-			get { return _InvokeId; }
-		}
-
-		public bool Result
-		{
-			get { return _Result; }
 		}
 	}
 
-	public class clsFDTJobOnUploadFinished : clsAsyncJob
+	public class clsFDTJobOnUploadFinished : clsFDTJobResult
 	{
-		private string _InvokeId;
-		private bool _Result;
-
-		public clsFDTJobOnUploadFinished(delAsyncJobExecute executer, string invokeId, bool result) : base(executer)
+		public clsFDTJobOnUploadFinished(delAsyncJobExecute executer, string invokeId, bool result) : base(executer, invokeId, result)
 		{
-			_InvokeId = invokeId;
-			_Result = result;
-		}
-
-		public string InvokeId
-		{
-			get { return _InvokeId; }
-		}
-
-		public bool Result
-		{
-			get { return _Result; }
 		}
 	}
 
-	public class clsFDTJobOnInvokedFunctionFinished : clsAsyncJob
+	public class clsFDTJobOnInvokedFunctionFinished : clsFDTJobResult
 	{
-		private string _InvokeId;
-		private bool _Result;
-
-		public clsFDTJobOnInvokedFunctionFinished(delAsyncJobExecute executer, string invokeId, bool result) : base(executer)
+		public clsFDTJobOnInvokedFunctionFinished(delAsyncJobExecute executer, string invokeId, bool result) : base(executer, invokeId, result)
 		{
-			_InvokeId = invokeId;
-			_Result = result;
-		}
-
-		public string InvokeId
-		{
-			get { return _InvokeId; }
-		}
-
-		public bool Result
-		{
-			get { return _Result; }
 		}
 	}
 
