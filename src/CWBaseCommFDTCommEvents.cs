@@ -26,7 +26,7 @@ public abstract class CWBaseCommFDTCommEvents : CWBaseComm, IFdtCommunicationEve
 	private System.Collections.Hashtable _PendingConnectRequests;
 	/// <summary>
 	/// Keyed by lower-cased invoke id; only DisconnectRequest(BaseDisconnectInfo) with a callback
-	/// adds here, and the response handler removes the entry.
+	/// adds here, and the response handler or a refusal removes the entry.
 	/// </summary>
 	private System.Collections.Hashtable _PendingDisconnectRequests;
 
@@ -179,7 +179,7 @@ public abstract class CWBaseCommFDTCommEvents : CWBaseComm, IFdtCommunicationEve
 
                 // cancel pending upload's/download's
                 this.CancelUpDownload( this.DTMModule.Dict("[OnAbort-is-called]") );
-                this.ClearAllJobs(COMMUNICATION_ERROR.COMMUNICATION_NO_ERROR);
+                this.ClearAllJobs(COMMUNICATION_ERROR.COMMUNICATION_ERROR_PERFORMING);
             }
         }
         catch(Exception e)
@@ -277,7 +277,11 @@ public abstract class CWBaseCommFDTCommEvents : CWBaseComm, IFdtCommunicationEve
 					Tracer.Exception(TRACE_MODULE.TM_GENERAL,"Exception in DisconnectRequest call to parent DTM", e);
 					bReturn = false;
 				}
-				
+				// A refused request gets no response, so its entry goes at once.
+				if (!bReturn)
+				{
+					_PendingDisconnectRequests.Remove(invokeID);
+				}
 			}
 		}
 		return bReturn;

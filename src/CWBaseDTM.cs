@@ -1562,7 +1562,9 @@ namespace CyleNor
 					}
 					catch(Exception ex)
 					{
+						// Nothing is written and the data stays unsaved; the caller hears of it.
 						Tracer.Exception(TRACE_MODULE.CW_COMPONENT, ex);
+						throw;
 					}
 				}
 
@@ -1608,6 +1610,7 @@ namespace CyleNor
 				catch(Exception ex)
 				{
 					Tracer.Exception(TRACE_MODULE.CW_COMPONENT, ex);
+					throw;
 				}
 				pcbSize = _PersistBuffer.Length;
 			}
@@ -1834,8 +1837,8 @@ namespace CyleNor
 				{
 					Events.OnErrorMessage("Error while initializing dataset: \n" + ex.Message);
 				}
+				this.BOModule.LoadPersistentData(dict);
 			}
-			this.BOModule.LoadPersistentData(dict);
 		}
 
 		protected internal virtual void Handle_SavePersistentData(ResXResourceWriter xmlres)
@@ -1885,7 +1888,9 @@ namespace CyleNor
 				}
 				catch(Exception ex)
 				{
+					// Nothing is written into the bag; the caller hears of it.
 					Tracer.Exception(TRACE_MODULE.CW_COMPONENT, ex);
+					throw;
 				}
 
 				object objData = this._PersistBuffer;

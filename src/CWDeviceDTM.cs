@@ -146,7 +146,9 @@ namespace CyleNor
                         }
                         else if (bLocked)
                         {
-                            result = CommModule.UploadRequest(invokeId, parameterPath);
+                            // A request that throws counts as refused, so its lock is released.
+                            try { result = CommModule.UploadRequest(invokeId, parameterPath); }
+                            catch (System.Exception ex) { Tracer.Exception(TRACE_MODULE.TRC_CYLENOR, ex); }
                             if (!result)
                             {
                                 Events.OnUploadCancelled(invokeId);
@@ -216,7 +218,9 @@ namespace CyleNor
                         }
                         else if (bLocked)
                         {
-                            result = CommModule.DownloadRequest(invokeId, parameterPath);
+                            // A request that throws counts as refused, so its lock is released.
+                            try { result = CommModule.DownloadRequest(invokeId, parameterPath); }
+                            catch (System.Exception ex) { Tracer.Exception(TRACE_MODULE.TRC_CYLENOR, ex); }
                             if (!result)
                             {
                                 Events.OnDownloadCancelled(invokeId);

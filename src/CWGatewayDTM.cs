@@ -112,7 +112,9 @@ namespace CyleNor
                     }
                     else if (bLocked)
                     {
-                        result = this.CommModule.UploadRequest(invokeId, parameterPath);
+                        // A request that throws counts as refused, so its lock is released.
+                        try { result = this.CommModule.UploadRequest(invokeId, parameterPath); }
+                        catch (System.Exception ex) { Tracer.Exception(TRACE_MODULE.TRC_CYLENOR, ex); }
                         if (!result)
                         {
                             Events.OnUploadCancelled(invokeId);
@@ -153,7 +155,9 @@ namespace CyleNor
                     }
                     else if (bLocked)
                     {
-                        result = this.CommModule.DownloadRequest(invokeId, parameterPath);
+                        // A request that throws counts as refused, so its lock is released.
+                        try { result = this.CommModule.DownloadRequest(invokeId, parameterPath); }
+                        catch (System.Exception ex) { Tracer.Exception(TRACE_MODULE.TRC_CYLENOR, ex); }
                         if (!result)
                         {
                             Events.OnDownloadCancelled(invokeId);

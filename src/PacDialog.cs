@@ -276,7 +276,7 @@ namespace CyleNor
 				dialog.Text = _DTMModule.DtmDeviceName;
 				bool bReadError = false;
 				DialogResult dlgResult = DialogResult.None;
-				// The form is shown again until the typed text converts to the runtime type of
+				// Unless cancelled, the form is shown again until the typed text converts to the runtime type of
 				// defaultEditValue. For example, with a byte default, typing "300" overflows, so
 				// the input is reset to the default text and the form reappears. Types not listed
 				// leave resultEditValue at the default.
@@ -284,6 +284,9 @@ namespace CyleNor
 				{
 					dlgResult = dialog.ShowDialog();
 					bReadError = true;
+					// Cancel, or closing the form, keeps the default value without converting.
+					if (dlgResult == DialogResult.Cancel)
+						break;
 					// This is set before conversion, so any repeated showing of the form carries
 					// the warning.
 					dialog.ShowWarning(true);
@@ -321,6 +324,7 @@ namespace CyleNor
 						bReadError = false;
 					}
 				}
+				dialog.Dispose();
 
 				// Any other result, such as DialogResult.None, falls through and returns
 				// btnDefault.

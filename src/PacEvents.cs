@@ -634,10 +634,13 @@ namespace CyleNor
                         if (_Uploads.Count != 0)
                         {   // get current upload and set error
                             string curKey = string.Empty;
-                            foreach (string key in _Uploads.Keys)
+                            lock (this)
                             {
-                                curKey = key;
-                                break;
+                                foreach (string key in _Uploads.Keys)
+                                {
+                                    curKey = key;
+                                    break;
+                                }
                             }
                             if (_Uploads[curKey] != null)
                             {
@@ -647,10 +650,13 @@ namespace CyleNor
                         else
                         {   // get current download and set error
                             string curKey = string.Empty;
-                            foreach (string key in _Downloads.Keys)
+                            lock (this)
                             {
-                                curKey = key;
-                                break;
+                                foreach (string key in _Downloads.Keys)
+                                {
+                                    curKey = key;
+                                    break;
+                                }
                             }
                             if (_Downloads[curKey] != null)
                             {
@@ -798,13 +804,20 @@ namespace CyleNor
                                 // A trigger registered at start takes the result in place of the
                                 // host event. The host's OnUploadFinished is used only when no
                                 // trigger was given.
-                                if (_Uploads[EventJob.InvokeId] != null)
+                                try
                                 {
-                                    (_Uploads[EventJob.InvokeId] as ITriggerUpDownloadHandler).OnUploadFinished(EventJob.InvokeId, EventJob.Result);
+                                    if (_Uploads[EventJob.InvokeId] != null)
+                                    {
+                                        (_Uploads[EventJob.InvokeId] as ITriggerUpDownloadHandler).OnUploadFinished(EventJob.InvokeId, EventJob.Result);
+                                    }
+                                    else
+                                    {
+                                        _DtmEvents.OnUploadFinished(EventJob.InvokeId, EventJob.Result);
+                                    }
                                 }
-                                else
+                                catch (Exception exc)
                                 {
-                                    _DtmEvents.OnUploadFinished(EventJob.InvokeId, EventJob.Result);
+                                    _DTMModule.Tracer.Exception(TRACE_MODULE.TR_MOD_PROT_DRV, exc);
                                 }
                                 // remove invokeId only if GUI already called no matter if uplaod was successful or not
                                 lock (this)
@@ -822,8 +835,8 @@ namespace CyleNor
                                     }                             
                                 }
 
-                                // Unlocking runs after both success and failure, but it is skipped
-                                // when an exception was thrown earlier in this block.
+                                // Unlocking runs after both success and failure, also when the
+                                // receiver of the result threw.
                                 _DTMModule.UnlockDataset();
                             }
                             catch (Exception exc)
@@ -867,13 +880,20 @@ namespace CyleNor
                                 {
                                     _DTMModule.Parameter.SetDataSetState = DATASET_STATE.DATASET_STATE_CONSISTENT_READ;
                                 }
-                                if (_Downloads[EventJob.InvokeId] != null)
+                                try
                                 {
-                                    (_Downloads[EventJob.InvokeId] as ITriggerUpDownloadHandler).OnDownloadFinished(EventJob.InvokeId, EventJob.Result);
+                                    if (_Downloads[EventJob.InvokeId] != null)
+                                    {
+                                        (_Downloads[EventJob.InvokeId] as ITriggerUpDownloadHandler).OnDownloadFinished(EventJob.InvokeId, EventJob.Result);
+                                    }
+                                    else
+                                    {
+                                        _DtmEvents.OnDownloadFinished(EventJob.InvokeId, EventJob.Result);
+                                    }
                                 }
-                                else
+                                catch (Exception exc)
                                 {
-                                    _DtmEvents.OnDownloadFinished(EventJob.InvokeId, EventJob.Result);
+                                    _DTMModule.Tracer.Exception(TRACE_MODULE.TR_MOD_PROT_DRV, exc);
                                 }
                                 // remove invokeId only if GUI already called no matter if download was successful or not
                                 lock (this)

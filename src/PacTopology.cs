@@ -302,6 +302,13 @@ namespace CyleNor
 							PrimaryParent = pp.Value;
 						}
 					}
+
+					System.Xml.XmlNodeList parents = sc.SelectNodes("//x:FDT/x:DtmParentList/x:DtmSystemTagList/x:DtmSystemTag/@systemTag");
+					SystemTagList = new string[parents.Count];
+					for (int i = 0; i < parents.Count; i++)
+					{
+						SystemTagList[i] = parents[i].Value;
+					}
 				}
 			}
 
@@ -525,13 +532,14 @@ namespace CyleNor
         {
             bool retVal = false;
             IDtmParameter dtmParameter = null;
+            IDtm dtm = null;
             if (_FdtTopology != null)
             {
                 try
                 {
                     // Fetched straight from the container, bypassing the shared cache, and
                     // released again below whatever the outcome.
-                    IDtm dtm = _FdtTopology.GetDtmForSystemTag(strDtmSystemTag);
+                    dtm = _FdtTopology.GetDtmForSystemTag(strDtmSystemTag);
                     if (dtm is IDtmParameter)
                         dtmParameter = (IDtmParameter) dtm;
                 }
@@ -575,6 +583,9 @@ namespace CyleNor
                     {
                         _DTMModule.Tracer.Exception(TRACE_MODULE.TM_USER, e);
                     }
+                }
+                if (dtm != null)
+                {
                     try
                     {
                         _FdtTopology.ReleaseDtmForSystemTag(strDtmSystemTag);

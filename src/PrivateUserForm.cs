@@ -167,6 +167,7 @@ namespace CyleNor
             {
                 this.button1.Text = functionBtn1.ToString();
                 this.button1.DialogResult = functionBtn1;
+                this.button1.Show();
                 if (iFocusButton == 1)
                 {
                     this.AcceptButton = this.button1;
@@ -180,6 +181,7 @@ namespace CyleNor
             {
                 this.button2.Text = functionBtn2.ToString();
                 this.button2.DialogResult = functionBtn2;
+                this.button2.Show();
                 if (iFocusButton == 2)
                 {
                     this.AcceptButton = this.button2;
@@ -193,6 +195,7 @@ namespace CyleNor
             {
                 this.button3.Text = functionBtn3.ToString();
                 this.button3.DialogResult = functionBtn3;
+                this.button3.Show();
                 if (iFocusButton == 3)
                 {
                     this.AcceptButton = this.button3;

@@ -179,8 +179,11 @@ namespace CyleNor.Tests
 			SampleDeviceDtm dtm = Online(frame, parent);
 			dtm.OnAbort("somebody-else");
 			Assert.Equal(FDT_STATE.COMMUNICATION_UP, dtm.CurrentState);
+			RecordingCallback callback = new RecordingCallback();
+			((CWTransactionManagerFDT)dtm.CommModule.TransactionManager).TransactionRequest(new TransactionBlock(new TransactionQueue(), callback, TRANSACTION_TYPE.TT_ACYCLIC, TRANSACTION_PRIORITY.TP_TRANSPARENT, TBLOCK_ATTRIBUTES.TBA_NONE, "pending", ""));
 			parent.Abort();
 			Assert.Equal(FDT_STATE.COMMUNICATION_SET, dtm.CurrentState);
+			Assert.Equal(TBLOCK_STATE.TBS_FAILED, callback.EndState);
 			Assert.Contains("OnOnlineStateChanged(Device1,False)", frame.Events);
 			Assert.Equal("", dtm.CommModule.CommunicationReference);
 		}

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using CyleNor;
@@ -109,6 +110,17 @@ namespace CyleNor.Tests
 			Assert.Equal(MSGBOXBTN.BTN_OK, button);
 			Assert.Equal(42, result);
 			Assert.Equal(2, shown);
+
+			// a form used again shows the buttons that an earlier use hid
+			using (PrivateUserForm form = new PrivateUserForm())
+			{
+				form.SetDialogData("Range?", "7", DialogResult.None, DialogResult.OK, DialogResult.None, 2);
+				form.SetDialogData("Range?", "7", DialogResult.Yes, DialogResult.None, DialogResult.No, 1);
+				form.Show();
+				Assert.Equal(new[] { "No", "Yes" }, form.Controls.OfType<Button>().Where(b => b.Visible).Select(b => b.Text).OrderBy(t => t).ToArray());
+				Assert.True(((Button)form.AcceptButton).Visible);
+				form.Close();
+			}
 		}
 
 		[Fact]
@@ -127,6 +139,7 @@ namespace CyleNor.Tests
 			string[] parents = null;
 			Assert.True(dtm.Topology.GetParentNodes(child, ref parent, ref parents));
 			Assert.Equal("Device1", parent);
+			Assert.Equal(new[] { "Device1" }, parents);
 			Assert.True(dtm.Topology.MoveChild(second, "Other"));
 			Assert.True(dtm.Topology.DeleteChild(child, "Device1"));
 			Assert.True(dtm.Topology.GetChildNodes("Device1", "", ref children));

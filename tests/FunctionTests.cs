@@ -34,6 +34,17 @@ namespace CyleNor.Tests
 			Assert.Equal("Diagnosis", functions.SelectSingleNode("//x:Functions[x:Function/@functionId='3']/@fdt:name").Value);
 			Assert.Equal("Diagnosis", functions.SelectSingleNode("//x:Functions[x:Function/@functionId='3']/@label").Value);
 			Assert.Equal(3, functions.SelectNodes("//*[@functionId]").Count);
+			Assert.Equal("0", settings.Attributes["resizable"].Value);
+
+			// a function in a child group is removed from its group; a variable size is resizable
+			FunctionInfo tree = new FunctionInfo(Host.ParametrisedDtm(new FdtFrame()));
+			FunctionInfo group = tree.CreateFunctionGroup("Group", "", "Group", STATUS.FUNCTION_OFFLINE);
+			group.AddUserFunction("Sized", "Sized", "", 7, STATUS.FUNCTION_OFFLINE, FEATURE.FEATURE_SHOW_NON_MODAL | FEATURE.FEATURE_SIZE_VARIABLE, "Example.SettingsGui", "", DATASET.DATASET_ACTIVE);
+			group.AddUserFunction("Gone", "Gone", "", 8, STATUS.FUNCTION_OFFLINE, FEATURE.FEATURE_SHOW_NON_MODAL, "Example.SettingsGui", "", DATASET.DATASET_ACTIVE);
+			Assert.True(tree.RemoveFunction(8));
+			XmlSeeker nested = new XmlSeeker(tree.GetFunctionInfo());
+			Assert.Null(nested.SelectSingleNode("//x:Function[@functionId='8']"));
+			Assert.Equal("1", nested.SelectSingleNode("//x:Function[@functionId='7']/@resizable").Value);
 		}
 
 		[Fact]
@@ -50,10 +61,18 @@ namespace CyleNor.Tests
 			FdtFrame frame = new FdtFrame();
 			SampleDeviceDtm dtm = Host.ParametrisedDtm(frame);
 			dtm.GetFunctions(OperationState);
+			FunctionInfo tree = new FunctionInfo(dtm);
+			FunctionInfo inner = tree.CreateFunctionGroup("Outer", "", "Outer", STATUS.FUNCTION_OFFLINE).CreateFunctionGroup("Inner", "", "Inner", STATUS.FUNCTION_OFFLINE);
+			inner.AddUserFunction("en|Deep|de|Tief", "Deep", "", 7, STATUS.FUNCTION_OFFLINE, FEATURE.FEATURE_SHOW_MODAL, "Example.SettingsGui", "", DATASET.DATASET_ACTIVE);
+			inner.AddUserFunction("en|Tom & Jerry", "English", "", 8, STATUS.FUNCTION_OFFLINE, FEATURE.FEATURE_SHOW_MODAL, "Example.SettingsGui", "", DATASET.DATASET_ACTIVE);
 			frame.ClearEvents();
 			Assert.True(dtm.SetLanguage(1031));
 			Assert.Contains("OnFunctionChanged(Device1)", frame.Events);
 			Assert.Equal("Einstellungen", Functions(dtm).SelectSingleNode("//x:Function[@functionId='2']/@label").Value);
+			// groups at any depth are relabelled; an English-only label stays well-formed
+			XmlSeeker nested = new XmlSeeker(tree.GetFunctionInfo());
+			Assert.Equal("Tief", nested.SelectSingleNode("//x:Function[@functionId='7']/@label").Value);
+			Assert.Equal("Tom & Jerry", nested.SelectSingleNode("//x:Function[@functionId='8']/@label").Value);
 
 			frame.ClearEvents();
 			Assert.False(dtm.SetLanguage(1036));

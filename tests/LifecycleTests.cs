@@ -72,6 +72,13 @@ namespace CyleNor.Tests
 			Assert.True(frame.WaitFor("OnPreparedToRelease(Device1)", 5000));
 			Assert.Equal(FDT_STATE.State_RELEASED, dtm.CurrentState);
 			Assert.False(dtm.PrepareToRelease());
+
+			// a DTM that never made its component manager is released at once
+			FdtFrame frame2 = new FdtFrame();
+			TestCommDtm bare = Host.ParametrisedDtm(frame2, new TestCommDtm(new StandaloneComm()));
+			Assert.True(bare.PrepareToRelease());
+			Assert.True(frame2.WaitFor("OnPreparedToRelease(Device1)", 5000));
+			Assert.DoesNotContain(frame2.Events, e => e.StartsWith("OnErrorMessage"));
 		}
 
 		[Fact]

@@ -23,6 +23,12 @@ namespace CyleNor.Tests
 			Assert.Equal(DATASET_STATE.DATASET_STATE_CONSISTENT_READ, dtm.Parameter.DataSetState);
 			Assert.Equal(STORAGE_STATE.STORAGE_STATE_NVM_EQUALS_RAM, dtm.Parameter.StorageState);
 			Assert.False(frame.IsLocked("Device1"));
+
+			// a trigger that throws on the result still ends the transfer and releases the lock
+			frame.ClearEvents();
+			Assert.True(dtm.UploadRequestInternal("up-2", "", new Trigger { Throws = true }));
+			Assert.True(frame.WaitFor("UnlockDataSet(Device1)", 5000));
+			Assert.False(dtm.Events.IsUploadInvokeId("up-2"));
 		}
 
 		[Fact]
@@ -76,6 +82,49 @@ namespace CyleNor.Tests
 			Assert.True(frame2.WaitFor("UnlockDataSet(Device1)", 5000));
 			Assert.False(dtm.HasDatasetLock);
 			Assert.DoesNotContain("OnUploadFinished(up-2,True)", frame2.Events);
+
+			// a module that throws on the request refuses it and releases the lock
+			FdtFrame frame3 = new FdtFrame();
+			FailingDtm failing = Host.ParametrisedDtm(frame3, new FailingDtm());
+			failing.CommModule.BusAddress = "5";
+			Assert.True(failing.SetCommunication(new ParentCommunication(CommunicationTests.Device())));
+			Assert.False(failing.UploadRequest("up-3", ""));
+			Assert.False(failing.HasDatasetLock);
+			Assert.False(failing.DownloadRequest("down-3", ""));
+			Assert.False(failing.HasDatasetLock);
+			Assert.False(frame3.IsLocked("Device1"));
+		}
+
+		/// <summary>A device DTM whose communication module throws on each up- and download request.</summary>
+		private class FailingDtm : CWDeviceDTM
+		{
+			public FailingDtm()
+			{
+				InitializeComponents(new FailingComm(), new SampleBusinessObject());
+			}
+
+			protected override void HandleIDtmInformation_GetInformation(ref InformationInfo DtmInfo)
+			{
+				DtmInfo.Initialize("Failing DTM", "Tests", DTMACCESS.DTMACC_READ, "1.0", System.DateTime.Today);
+			}
+
+			protected override bool CalculateParameters(ref ParameterInfo ParameterInfo)
+			{
+				return true;
+			}
+		}
+
+		private class FailingComm : SampleComm
+		{
+			protected override bool HandleIDtmOnlineParameter_UploadRequest(string invokeId, string parameterPath)
+			{
+				throw new System.InvalidOperationException("The module cannot upload.");
+			}
+
+			protected override bool HandleIDtmOnlineParameter_DownloadRequest(string invokeId, string parameterPath)
+			{
+				throw new System.InvalidOperationException("The module cannot download.");
+			}
 		}
 
 		[Fact]
@@ -147,9 +196,14 @@ namespace CyleNor.Tests
 	{
 		public readonly ManualResetEvent Cancelled = new ManualResetEvent(false);
 		public object Finished;
+		public bool Throws;
 
 		public void OnDownloadFinished(string invokeId, bool result) { Finished = result; }
-		public void OnUploadFinished(string invokeId, bool result) { Finished = result; }
+		public void OnUploadFinished(string invokeId, bool result)
+		{
+			Finished = result;
+			if (Throws) throw new System.InvalidOperationException("The receiver failed.");
+		}
 		public void OnUpDownloadCanceled(string invokeId) { Cancelled.Set(); }
 		public string ErrorInformation { get; set; }
 	}

@@ -315,7 +315,18 @@ namespace ZenbeFen.BaseDefinitions
 			FunctionInfo.FunctionEntry entry = GetFunctionEntry( iFunctionId );
 			if (entry != null)
 			{
-				_ArrayFunctions.Remove( entry );
+				// The entry may live in a child group; it is removed where it stands.
+				if (_ArrayFunctions.Contains( entry ))
+				{
+					_ArrayFunctions.Remove( entry );
+				}
+				else
+				{
+					foreach (FunctionInfo info in _ArraySubFunctions)
+					{
+						if (info.RemoveFunction( iFunctionId )) break;
+					}
+				}
 				bEntryFound = true;
 			}
 			
@@ -401,17 +412,16 @@ namespace ZenbeFen.BaseDefinitions
 				entry.OnLanguageIdChange(strLangString);
 			}
 			
-			// Only one level of child groups is updated here. Entries in deeper nested groups keep
-			// their previous language.
+			// Child groups are updated at every depth; only the root tells the frame.
 			foreach (FunctionInfo info in _ArraySubFunctions)
 			{
-				foreach (FunctionInfo.FunctionEntry entry in info._ArrayFunctions)
-				{
-					entry.OnLanguageIdChange(strLangString);
-				}
+				info.OnLanguageIdChange(idNewLanguage);
 			}
 
-			_DTMModule.Events.OnFunctionChanged();
+			if (_bIsRoot == true)
+			{
+				_DTMModule.Events.OnFunctionChanged();
+			}
 		}
 
 		/// <summary>
@@ -432,9 +442,10 @@ namespace ZenbeFen.BaseDefinitions
 					 (entry.IsStandardFunction == true) && ( bAsGUIFunction == true) ) 
 				{
 					// if the function is enabled?
-					if ( ((entry.Status & STATUS.FUNCTION_ENABLED) > 0) && (_bHasCommunication == true) || 
-						 ((entry.Status & STATUS.FUNCTION_OFFLINE) > 0) && (_bHasCommunication == false) || 
-						 ((entry.Status & STATUS.FUNCTION_DISABLED) > 0) )
+					// A hidden (disabled) function is never available.
+					if ( ( ((entry.Status & STATUS.FUNCTION_ENABLED) > 0) && (_bHasCommunication == true) || 
+						   ((entry.Status & STATUS.FUNCTION_OFFLINE) > 0) && (_bHasCommunication == false) ) &&
+						 ((entry.Status & STATUS.FUNCTION_DISABLED) == 0) )
 					{
 						bResult = true;
 					}
@@ -867,7 +878,7 @@ namespace ZenbeFen.BaseDefinitions
 							if (!bLabelSet)
 							{
 								//language not found use default label
-								strStandardFunction = strStandardFunction + "label=\"" + ((strDefaultLabel == string.Empty) ? BaseFunctions.EscapeForXMLAttributeValue(_strLabel) : strDefaultLabel) + "\" " ;
+								strStandardFunction = strStandardFunction + "label=\"" + BaseFunctions.EscapeForXMLAttributeValue((strDefaultLabel == string.Empty) ? _strLabel : strDefaultLabel) + "\" " ;
 							}
                         }
                     }
@@ -943,20 +954,8 @@ namespace ZenbeFen.BaseDefinitions
                                 strStandardFunction += "printable=\"0\" ";
                             }
                         }
-                        // The mapping is inverted: when the SIZE_VARIABLE flag is set, resizable
-                        // is written as 0.
+                        // A function with the SIZE_VARIABLE flag is written as resizable.
                         if ( (_iFeature & FEATURE.FEATURE_SIZE_VARIABLE) > 0)
-                        {
-                            if (_bStandardFunction == true)
-                            {
-                                strStandardFunction += "resizableStandardFunction=\"0\" ";
-                            }
-                            else
-                            {
-                                strStandardFunction += "resizable=\"0\" ";
-                            }
-                        }
-                        else
                         {
                             if (_bStandardFunction == true)
                             {
@@ -965,6 +964,17 @@ namespace ZenbeFen.BaseDefinitions
                             else
                             {
                                 strStandardFunction += "resizable=\"1\" ";
+                            }
+                        }
+                        else
+                        {
+                            if (_bStandardFunction == true)
+                            {
+                                strStandardFunction += "resizableStandardFunction=\"0\" ";
+                            }
+                            else
+                            {
+                                strStandardFunction += "resizable=\"0\" ";
                             }
                         }
                     }
