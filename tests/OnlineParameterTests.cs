@@ -90,8 +90,11 @@ namespace CyleNor.Tests
 			Assert.True(failing.SetCommunication(new ParentCommunication(CommunicationTests.Device())));
 			Assert.False(failing.UploadRequest("up-3", ""));
 			Assert.False(failing.HasDatasetLock);
+			Assert.True(frame3.WaitFor("UnlockDataSet(Device1)", 5000));
+			frame3.ClearEvents();
 			Assert.False(failing.DownloadRequest("down-3", ""));
 			Assert.False(failing.HasDatasetLock);
+			Assert.True(frame3.WaitFor("UnlockDataSet(Device1)", 5000));
 			Assert.False(frame3.IsLocked("Device1"));
 		}
 
